@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.InteropServices;
+
+using Ellalin.Metrology.FrameGrabbing.Core;
+using Ellalin.Metrology.Common;
+
+namespace Ellalin.Metrology.FrameGrabbing.Interop
+{
+	/// <summary>
+	/// Root of the hardware listing: acquisition devices, their inputs and modes, built eagerly
+	/// from one native info pointer.
+	/// </summary>
+	public unsafe class AcqSysInfo : IDisposable
+	{
+		private List<AcqDevice> devices;
+		private ReadOnlyListIndexer<AcqDevice> deviceIndexer;
+		private Ellalin.Metrology.FrameGrabbing.Core.AcqSysInfo* info = null;
+
+		public AcqSysInfo(Ellalin.Metrology.FrameGrabbing.Core.AcqSysInfo* info)
+		{
+			this.info = info;
+
+			this.devices = new List<AcqDevice>();
+
+			this.deviceIndexer = new ReadOnlyListIndexer<AcqDevice>(this.devices);
+
+            Ellalin.Metrology.Analysis.Core.DataDescriptor* pInt = Module1.GetAcqSysInfoDevice(this.info);
+
+            Int32 count = Module1.GetDdCount(pInt);
+
+            for (Int32 i = 0; i < count; i++)
+            {
+                Ellalin.Metrology.FrameGrabbing.Core.AcqDevice* ptr = *Module1.GetDdAcqDevice(pInt, i);
+                this.devices.Add(new AcqDevice(ptr));
+            }
+		}
+
+		public Boolean IsOpen
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				Ellalin.Metrology.FrameGrabbing.Core.AcqSysInfo* pinfo = this.info;
+
+				// A null info pointer reports closed instead of calling into the driver.
+				if (pinfo != null)
+				{
+                    return Module1.IsAcqSysInfoValid(pinfo);
+				}
+				else
+				{
+					return false;
+				}
+			}
+		}
+
+		public Int32 SelectedAcqDeviceId
+		{
+			get
+			{
+				// Unlike IsOpen, these selected-id getters do not check the pointer for null.
+				return (Int32)Module1.GetAcqSysInfoVersion(this.info);
+			}
+		}
+
+		public Int32 SelectedInputDeviceId
+		{
+			get
+			{
+                return (Int32)Module1.GetAcqSysInfoCount(this.info);
+			}
+		}
+
+		public Int32 SelectedInputModeId
+		{
+			get
+			{
+                return (Int32)Module1.GetAcqSysInfoFlags(this.info);
+			}
+		}
+
+		public ReadOnlyListIndexer<AcqDevice> AcquireDevices
+		{
+			get
+			{
+				return this.deviceIndexer;
+			}
+		}
+
+        [System.Runtime.ExceptionServices.HandleProcessCorruptedStateExceptions]
+		protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] Boolean disposing)
+		{
+		}
+
+		public void Dispose()
+		{
+			this.Dispose(true);
+			GC.SuppressFinalize(this);
+		}
+	}
+}
