@@ -2,7 +2,6 @@ using System;
 using System.Runtime.InteropServices;
 
 using Ellalin.Metrology.Analysis.Interop;
-using Ellalin.Metrology.Analysis.Core;
 using Ellalin.Metrology.FrameGrabbing.Core;
 
 namespace Ellalin.Metrology.FrameGrabbing.Interop
@@ -12,7 +11,32 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 		private Ellalin.Metrology.FrameGrabbing.Core.AcqController* controller = null;
 		private AcqSysInfo systemInfo;
 
+		/// <summary>
+		/// Creates the native controller, whose memory starts with the native manager.
+		/// </summary>
+		public AcqController() : base((Ellalin.Metrology.FrameGrabbing.Core.AcqManager*)Module1.CreateAcqController())
+		{
+			this.controller = (Ellalin.Metrology.FrameGrabbing.Core.AcqController*)this.GetInternalManager();
+		}
+
 		#region AcqManager overrides
+
+		/// <summary>
+		/// Initializes the manager, then lists the hardware that the configuration describes.
+		/// </summary>
+		[System.Security.Permissions.SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
+		public override void Initialize(string configurationPath, string devPath, string dllFileName, string configurationFileName)
+		{
+			base.Initialize(configurationPath, devPath, dllFileName, configurationFileName);
+
+			this.systemInfo = new AcqSysInfo(Module1.GetAcqControllerSysInfo(this.controller));
+		}
+
+		[System.Security.Permissions.SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
+		public void Initialize(AcquisitionModulePathInfo pathInfo)
+		{
+			this.Initialize(pathInfo.ConfigurationPath, pathInfo.DevPath, pathInfo.DllFileName, pathInfo.ConfigFileName);
+		}
 
 		[System.Security.Permissions.SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
 		public new void Initialize(string dllFileName, string configurationFileName)

@@ -80,6 +80,18 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 				return this.errorCode;
 			}
 		}
+
+		/// <summary>
+		/// Builds the exception for a failed call of a native object, in the form of MapAcqError's
+		/// message, keeping the status code.
+		/// </summary>
+		internal static unsafe AcqSysInteropException MakeException(string typeName, string method,
+			Ellalin.Metrology.FrameGrabbing.Core.AcqStatus* status)
+		{
+			int errorCode = Module1.GetAcqStatusCode(status);
+			string message = String.Format("{0}->{1} returned error [{2}].", typeName, method, errorCode.ToString());
+			return new AcqSysInteropException(message, errorCode);
+		}
 	}
 
 	#endregion
@@ -128,6 +140,21 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			if (isDisposed == true)
 			{
 				return new ObjectDisposedException(GetType().FullName);
+			}
+
+			return null;
+		}
+
+		/// <summary>
+		/// Returns the mapped driver error of the last call, or null when it succeeded.
+		/// </summary>
+		protected Exception ValidateManagerStatus(string function)
+		{
+			int errorCode = Module1.GetAcqManagerFrameCount(acqManager);
+
+			if (errorCode != 0)
+			{
+				return MapAcqError(function, errorCode);
 			}
 
 			return null;
@@ -629,6 +656,36 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 		public Ellalin.Metrology.FrameGrabbing.Core.AcqManager* GetInternalManager()
 		{
 			return acqManager;
+		}
+
+		/// <summary>
+		/// Sets the configuration and device paths and the dll's name, loads the dll, reads the
+		/// configuration and keeps the dll's file version. Relative file names are taken from the
+		/// paths.
+		/// </summary>
+		[System.Security.Permissions.SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
+		public virtual void Initialize(string configurationPath, string devPath, string dllFileName, string configurationFileName)
+		{
+			this.SetAcqFilePath(0, configurationPath);
+			this.SetAcqFilePath(1, devPath);
+			this.DllFileName = dllFileName;
+			this.Load();
+			this.InitMgr(configurationFileName);
+
+			this.dllVersion = FileVersionInfo.GetVersionInfo(System.IO.Path.Combine(devPath ?? String.Empty, dllFileName));
+		}
+
+		/// <summary>
+		/// Deletes the native manager once.
+		/// </summary>
+		protected virtual void Dispose(bool disposing)
+		{
+			if (this.isDisposed == false)
+			{
+				Module1.delete((void*)this.acqManager);
+				this.acqManager = null;
+				this.isDisposed = true;
+			}
 		}
 
 		public void Dispose()
