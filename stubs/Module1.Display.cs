@@ -71,7 +71,7 @@ public static unsafe partial class Module1
 
 	public static LiveDisplayWindow* AttachLiveDisplayController(LiveDisplayWindow* memory, AcqController* controller)
 	{
-		objects.Add((IntPtr)memory, new DisplayState { Controller = controller });
+		objects[(IntPtr)memory] = new DisplayState { Controller = controller };
 		State(controller).Displays.Add((IntPtr)memory);
 		return memory;
 	}

@@ -114,7 +114,7 @@ public static unsafe partial class Module1
 
 	public static AcquisitionReader* CloneReader(AcquisitionReader* memory)
 	{
-		objects.Add((IntPtr)memory, new ReaderState());
+		objects[(IntPtr)memory] = new ReaderState();
 		return memory;
 	}
 
@@ -266,7 +266,7 @@ public static unsafe partial class Module1
 	public static AveragingFrameProcessor* CreateAveragingFrameProcessor()
 	{
 		AveragingFrameProcessor* processor = (AveragingFrameProcessor*)AllocateMemory((ulong)sizeof(AveragingFrameProcessor));
-		objects.Add((IntPtr)processor, new AveragingState());
+		objects[(IntPtr)processor] = new AveragingState();
 		return processor;
 	}
 
@@ -326,7 +326,7 @@ public static unsafe partial class Module1
 	public static DiscriminatorBase* CreateSimpleDiscriminator()
 	{
 		DiscriminatorBase* discriminator = (DiscriminatorBase*)AllocateMemory((ulong)sizeof(DiscriminatorBase));
-		objects.Add((IntPtr)discriminator, new DiscriminatorState());
+		objects[(IntPtr)discriminator] = new DiscriminatorState();
 		return discriminator;
 	}
 
@@ -346,7 +346,7 @@ public static unsafe partial class Module1
 	public static SimpleDiscriminatorProcessor* CreateSimpleDiscriminatorProcessor(DiscriminatorBase* discriminator)
 	{
 		SimpleDiscriminatorProcessor* processor = (SimpleDiscriminatorProcessor*)AllocateMemory((ulong)sizeof(SimpleDiscriminatorProcessor));
-		objects.Add((IntPtr)processor, objects[(IntPtr)discriminator]);
+		objects[(IntPtr)processor] = objects[(IntPtr)discriminator];
 		return processor;
 	}
 

@@ -3,6 +3,7 @@
 // native objects are blocks of unmanaged memory; state that can't live there sits in a table
 // keyed by the block's address.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -73,7 +74,7 @@ public static unsafe partial class Module1
 		}
 	}
 
-	private static Dictionary<IntPtr, object> objects = new Dictionary<IntPtr, object>();
+	private static ConcurrentDictionary<IntPtr, object> objects = new ConcurrentDictionary<IntPtr, object>();
 	private static Dictionary<string, IntPtr> strings = new Dictionary<string, IntPtr>();
 
 	private static ManagerState State(void* manager)
@@ -133,7 +134,7 @@ public static unsafe partial class Module1
 	/// </summary>
 	public static void delete(void* block)
 	{
-		if (objects.Remove((IntPtr)block, out object state) && state is IDisposable disposable)
+		if (objects.TryRemove((IntPtr)block, out object state) && state is IDisposable disposable)
 		{
 			disposable.Dispose();
 		}
@@ -148,7 +149,7 @@ public static unsafe partial class Module1
 	public static AcqController* CreateAcqController()
 	{
 		AcqController* controller = (AcqController*)AllocateMemory((ulong)sizeof(AcqController));
-		objects.Add((IntPtr)controller, new ManagerState());
+		objects[(IntPtr)controller] = new ManagerState();
 		return controller;
 	}
 
