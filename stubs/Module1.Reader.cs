@@ -265,9 +265,7 @@ public static unsafe partial class Module1
 
 	public static AveragingFrameProcessor* CreateAveragingFrameProcessor()
 	{
-		AveragingFrameProcessor* processor = (AveragingFrameProcessor*)AllocateMemory((ulong)sizeof(AveragingFrameProcessor));
-		objects[(IntPtr)processor] = new AveragingState();
-		return processor;
+		return Create<AveragingFrameProcessor>(new AveragingState());
 	}
 
 	private static AveragingState Averaging(AveragingFrameProcessor* processor)
@@ -325,9 +323,7 @@ public static unsafe partial class Module1
 
 	public static DiscriminatorBase* CreateSimpleDiscriminator()
 	{
-		DiscriminatorBase* discriminator = (DiscriminatorBase*)AllocateMemory((ulong)sizeof(DiscriminatorBase));
-		objects[(IntPtr)discriminator] = new DiscriminatorState();
-		return discriminator;
+		return Create<DiscriminatorBase>(new DiscriminatorState());
 	}
 
 	public static void SetDiscriminatorBuffers(DiscriminatorBase* discriminator, FrameBuffer* input, FrameBuffer* disc,
@@ -345,9 +341,7 @@ public static unsafe partial class Module1
 	/// </summary>
 	public static SimpleDiscriminatorProcessor* CreateSimpleDiscriminatorProcessor(DiscriminatorBase* discriminator)
 	{
-		SimpleDiscriminatorProcessor* processor = (SimpleDiscriminatorProcessor*)AllocateMemory((ulong)sizeof(SimpleDiscriminatorProcessor));
-		objects[(IntPtr)processor] = objects[(IntPtr)discriminator];
-		return processor;
+		return Create<SimpleDiscriminatorProcessor>(objects[(IntPtr)discriminator]);
 	}
 
 	#endregion

@@ -146,11 +146,19 @@ public static unsafe partial class Module1
 
 	#region Manager
 
+	/// <summary>
+	/// A native object of type T with its state.
+	/// </summary>
+	private static T* Create<T>(object state) where T : unmanaged
+	{
+		T* block = (T*)AllocateMemory((ulong)sizeof(T));
+		objects[(IntPtr)block] = state;
+		return block;
+	}
+
 	public static AcqController* CreateAcqController()
 	{
-		AcqController* controller = (AcqController*)AllocateMemory((ulong)sizeof(AcqController));
-		objects[(IntPtr)controller] = new ManagerState();
-		return controller;
+		return Create<AcqController>(new ManagerState());
 	}
 
 	/// <summary>
