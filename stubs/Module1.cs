@@ -267,18 +267,14 @@ public static unsafe partial class Module1
 				}
 			}
 
-			state.Device = devices.Find(d => d.Id == UInt32.Parse(selected[1]));
-			state.Input = state.Device.Items.Find(i => i.Id == UInt32.Parse(selected[2]));
-			state.Mode = state.Input.Items.Find(m => m.Id == UInt32.Parse(selected[3]));
-
-			if (state.Mode == null)
-			{
-				throw new InvalidDataException("The selected mode is not configured.");
-			}
+			Node device = devices.Find(d => d.Id == UInt32.Parse(selected[1]));
+			Node input = device.Items.Find(i => i.Id == UInt32.Parse(selected[2]));
+			state.Mode = input.Items.Find(m => m.Id == UInt32.Parse(selected[3])) ?? throw new InvalidDataException("No selected mode.");
+			state.Device = device;
+			state.Input = input;
 		}
 		catch (Exception)
 		{
-			state.Device = state.Input = state.Mode = new Node();
 			manager->LastError = BadConfiguration;
 			return;
 		}
