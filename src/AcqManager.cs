@@ -610,9 +610,12 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
             try
             {
-                // This query does not check driver status afterwards, so a driver error here
-                // raises no exception.
                 Module1.RegisterAcqManagerEvent(acqManager, qPtr, response);
+
+                ex = this.ValidateManagerStatus("AcqInputModeQuery");
+
+                if (ex != null)
+                    throw ex;
             }
             finally
             {

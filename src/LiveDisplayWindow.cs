@@ -296,9 +296,9 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         [System.Security.Permissions.SecurityPermission(System.Security.Permissions.SecurityAction.Demand, SerializationFormatter = true)]
         public unsafe void DrawBuffer(int x, int y, Bitmap bmp)
         {
-            // GetHbitmap creates a GDI bitmap handle that is not released in this method.
             IntPtr bitmapNative = bmp.GetHbitmap();
             Module1.DrawLiveDisplayBuffer(this.dispwin, x, y, (HBITMAP__ *)bitmapNative.ToPointer());
+            Module1.DeleteObject(bitmapNative.ToPointer());
         }
 
 

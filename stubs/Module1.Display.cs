@@ -1,9 +1,11 @@
 // Stand-in for the live display renderer: an in-memory surface of the controller's input size, a
 // frame layer under a graphics layer, painted with System.Drawing. When the window closes, the
 // surface is saved as PNG to the file that the LIVE_DISPLAY_PNG environment variable names.
+// DeleteObject stands for the GDI call that releases the bitmap handles drawn here.
 using System;
 using System.Drawing;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Drawing.Imaging;
 using Ellalin.Metrology.Analysis.Core;
 using Ellalin.Metrology.FrameGrabbing.Core;
@@ -312,6 +314,18 @@ public static unsafe partial class Module1
 			}
 		});
 	}
+
+	/// <summary>
+	/// The GDI call that releases a bitmap handle made by Bitmap.GetHbitmap; nonzero on success.
+	/// With libgdiplus such a handle is a copy of the image, released with GdipDisposeImage.
+	/// </summary>
+	public static int DeleteObject(void* handle)
+	{
+		return GdipDisposeImage((IntPtr)handle) == 0 ? 1 : 0;
+	}
+
+	[DllImport("libgdiplus.so.0")]
+	private static extern int GdipDisposeImage(IntPtr image);
 
 	#endregion
 }

@@ -279,6 +279,9 @@ public static unsafe partial class Module1
 		return &processor->Base.Status;
 	}
 
+	/// <summary>
+	/// FrameBuffer setter: keeps the buffer the processor reads its frames from; sums nothing.
+	/// </summary>
 	public static void ProcessAveragingFrame(AveragingFrameProcessor* processor, FrameBuffer* buffer)
 	{
 		Averaging(processor).Buffer = buffer;

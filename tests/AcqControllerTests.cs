@@ -160,6 +160,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop.Tests
 				controller.AcqInputModeQuery("Gain", response);
 				Assert.Equal(9, *response);
 				Assert.Equal(Module1.UnknownName, Assert.Throws<AcqSysInteropException>(() => controller.AcqDeviceQuery("Offset", response)).ErrorCode);
+				Assert.Equal(Module1.UnknownName, Assert.Throws<AcqSysInteropException>(() => controller.AcqInputModeQuery("Offset", response)).ErrorCode);
 
 				controller.Free();
 				Assert.Throws<InvalidOperationException>(() => controller.GetAcqDeviceId("Grabber1"));

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using Ellalin.Metrology.Analysis.Interop;
@@ -43,6 +44,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop.Tests
 			using (FrameBuffer frames = new FrameBuffer(1, 120, 160))
 			using (RegionIdMatrix2D mask = new RegionIdMatrix2D(1, 3, 3, 150))
 			using (Bitmap orange = new Bitmap(12, 12))
+			using (Bitmap clear = new Bitmap(1000, 1000))
 			using (Bitmap saved = Saved((controller, display) =>
 			{
 				Assert.Equal("Grabber0 - Camera0", display.GetDisplayName());
@@ -66,6 +68,14 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop.Tests
 				mask[0, 0] = 1;
 				mask[0, 2] = 2;
 				display.DrawBuffer(mask);
+				// Each call hands the display a 4 MB bitmap handle, which must be released.
+				display.DrawBuffer(clear);
+				long before = Process.GetCurrentProcess().WorkingSet64;
+				for (int i = 0; i < 100; i++)
+				{
+					display.DrawBuffer(clear);
+				}
+				Assert.True(Process.GetCurrentProcess().WorkingSet64 - before < 100L << 20);
 				Graphics.FromImage(orange).Clear(Color.Orange);
 				display.DrawBuffer(140, 100, orange);
 				display.DrawBuffer(orange);
