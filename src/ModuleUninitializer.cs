@@ -11,7 +11,7 @@ using System.Runtime.Serialization;
 using System.Runtime.Versioning;
 using Microsoft.Win32.SafeHandles;
 
-namespace b
+namespace Ellalin.Metrology.FrameGrabbing.Interop
 {
     #pragma warning disable 0108
 
