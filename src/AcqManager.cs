@@ -150,7 +150,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 		/// </summary>
 		protected Exception ValidateManagerStatus(string function)
 		{
-			int errorCode = Module1.GetAcqManagerFrameCount(acqManager);
+			int errorCode = Module1.GetAcqManagerLastError(acqManager);
 
 			if (errorCode != 0)
 			{
@@ -197,7 +197,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			if (ex != null)
 				throw ex;
 
-            Module1.StopAcqManager(acqManager);
+            Module1.FreeAcqManager(acqManager);
 		}
 
 		[System.Security.Permissions.SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
@@ -217,7 +217,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			try
 			{
-				Module1.SetAcqManagerName(acqManager, type, pathPtr);
+				Module1.SetAcqManagerFilePath(acqManager, type, pathPtr);
 			}
 			finally
 			{
@@ -248,7 +248,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			try
 			{
-				Module1.SetAcqManagerPath(acqManager, cFilePtr);
+				Module1.InitAcqManager(acqManager, cFilePtr);
 			}
 			finally
 			{
@@ -278,7 +278,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
                 // Copies the native string into a managed one, so the result stays valid after the
                 // native buffer changes.
-                return new string(Module1.GetAcqManagerPath(acqManager));
+                return new string(Module1.GetAcqManagerDllFileName(acqManager));
 			}
 			[System.Security.Permissions.SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
 			set
@@ -295,7 +295,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 				IntPtr ptr = Marshal.StringToHGlobalAuto(value);
 				char* sPtr = (char*)ptr.ToPointer();
 
-                Module1.SetAcqManagerLabel(acqManager, sPtr);
+                Module1.SetAcqManagerDllFileName(acqManager, sPtr);
 
 				IntPtr p = (IntPtr)sPtr;
 				Marshal.FreeHGlobal(p);
@@ -316,7 +316,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 				if (ex != null)
 					throw ex;
 
-				// The cached version is returned only while the driver reports itself running;
+				// The cached version is returned only while the dll is loaded;
 				// otherwise the result is null.
 				if (this.IsLoaded == true)
 				{
@@ -344,7 +344,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 				if (ex != null)
 					throw ex;
 
-                return Module1.IsAcqManagerRunning(acqManager);
+                return Module1.IsAcqManagerLoaded(acqManager);
 			}
 		}
 
@@ -376,7 +376,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			try
 			{
-				result = Module1.LookupAcqManagerIndex(acqManager, devPtr);
+				result = Module1.GetAcqManagerDeviceId(acqManager, devPtr);
 
                 // Status is checked inside the try so the string is freed even when the error is
                 // thrown.
@@ -410,7 +410,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			try
 			{
-                Module1.RegisterAcqManagerCallback(acqManager, qPtr, response);
+                Module1.AcqManagerDeviceQuery(acqManager, qPtr, response);
 
                 ex = this.ValidateManagerStatus("AcqDeviceQuery");
 
@@ -439,7 +439,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			try
 			{
-                Module1.UnregisterAcqManagerCallback(acqManager, cPtr, value);
+                Module1.AcqManagerDeviceSet(acqManager, cPtr, value);
 
                 ex = this.ValidateManagerStatus("AcqDeviceSet");
 
@@ -467,7 +467,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			// The native result is cast to unsigned, so a negative value comes back as a large
 			// number.
-			return (UInt32)Module1.GetAcqManagerFrameCount(acqManager);
+			return (UInt32)Module1.GetAcqManagerLastError(acqManager);
 		}
 
 		[System.Security.Permissions.SecurityPermissionAttribute(System.Security.Permissions.SecurityAction.LinkDemand, UnmanagedCode = true)]
@@ -488,7 +488,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			try
 			{
-                result = Module1.SetAcqManagerSerial(acqManager, inputPtr);
+                result = Module1.GetAcqManagerInputDeviceId(acqManager, inputPtr);
 
                 ex = this.ValidateManagerStatus("GetInputDeviceId");
 
@@ -519,7 +519,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			try
 			{
-                Module1.RegisterAcqManagerHandler(acqManager, qPtr, response);
+                Module1.AcqManagerInputDeviceQuery(acqManager, qPtr, response);
 
                 ex = this.ValidateManagerStatus("AcqInputDeviceQuery");
 
@@ -548,7 +548,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			try
 			{
-                Module1.UnregisterAcqManagerHandler(acqManager, sPtr, value);
+                Module1.AcqManagerInputDeviceSet(acqManager, sPtr, value);
 
                 ex = this.ValidateManagerStatus("AcqInputDeviceSet");
 
@@ -579,7 +579,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			try
 			{
-                result = Module1.SetAcqManagerModel(acqManager, modePtr);
+                result = Module1.GetAcqManagerInputModeId(acqManager, modePtr);
 
                 ex = this.ValidateManagerStatus("GetInputModeId");
 
@@ -610,7 +610,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
             try
             {
-                Module1.RegisterAcqManagerEvent(acqManager, qPtr, response);
+                Module1.AcqManagerInputModeQuery(acqManager, qPtr, response);
 
                 ex = this.ValidateManagerStatus("AcqInputModeQuery");
 
@@ -639,7 +639,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			try
 			{
-                Module1.UnregisterAcqManagerEvent(acqManager, sPtr, value);
+                Module1.AcqManagerInputModeSet(acqManager, sPtr, value);
 
                 ex = this.ValidateManagerStatus("AcqInputModeSet");
 

@@ -171,28 +171,28 @@ public static unsafe partial class Module1
 		manager->LastError = state.Loaded ? 0 : DllNotFound;
 	}
 
-	public static void StopAcqManager(AcqManager* manager)
+	public static void FreeAcqManager(AcqManager* manager)
 	{
 		State(manager).Loaded = false;
 		manager->LastError = 0;
 	}
 
-	public static bool IsAcqManagerRunning(AcqManager* manager)
+	public static bool IsAcqManagerLoaded(AcqManager* manager)
 	{
 		return State(manager).Loaded;
 	}
 
-	public static int GetAcqManagerFrameCount(AcqManager* manager)
+	public static int GetAcqManagerLastError(AcqManager* manager)
 	{
 		return manager->LastError;
 	}
 
-	public static char* GetAcqManagerPath(AcqManager* manager)
+	public static char* GetAcqManagerDllFileName(AcqManager* manager)
 	{
 		return Chars(State(manager).DllFileName);
 	}
 
-	public static void SetAcqManagerLabel(AcqManager* manager, char* dllFileName)
+	public static void SetAcqManagerDllFileName(AcqManager* manager, char* dllFileName)
 	{
 		State(manager).DllFileName = Text(dllFileName);
 		manager->LastError = 0;
@@ -201,7 +201,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// Sets the configuration path (type 0) or the device path (type 1).
 	/// </summary>
-	public static void SetAcqManagerName(AcqManager* manager, int type, char* path)
+	public static void SetAcqManagerFilePath(AcqManager* manager, int type, char* path)
 	{
 		ManagerState state = State(manager);
 		manager->LastError = 0;
@@ -223,7 +223,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// Reads the configuration file (see SimulatedGrabber.cfg) and builds the hardware listing.
 	/// </summary>
-	public static void SetAcqManagerPath(AcqManager* manager, char* configFile)
+	public static void InitAcqManager(AcqManager* manager, char* configFile)
 	{
 		if (!Call(manager))
 		{
@@ -340,17 +340,17 @@ public static unsafe partial class Module1
 		return node.Id;
 	}
 
-	public static uint LookupAcqManagerIndex(AcqManager* manager, sbyte* deviceName)
+	public static uint GetAcqManagerDeviceId(AcqManager* manager, sbyte* deviceName)
 	{
 		return Find(manager, s => s.Devices, deviceName);
 	}
 
-	public static uint SetAcqManagerSerial(AcqManager* manager, sbyte* inputName)
+	public static uint GetAcqManagerInputDeviceId(AcqManager* manager, sbyte* inputName)
 	{
 		return Find(manager, s => s.Device.Items, inputName);
 	}
 
-	public static uint SetAcqManagerModel(AcqManager* manager, sbyte* modeName)
+	public static uint GetAcqManagerInputModeId(AcqManager* manager, sbyte* modeName)
 	{
 		return Find(manager, s => s.Input.Items, modeName);
 	}
@@ -381,32 +381,32 @@ public static unsafe partial class Module1
 		}
 	}
 
-	public static void RegisterAcqManagerCallback(AcqManager* manager, char* query, void* response)
+	public static void AcqManagerDeviceQuery(AcqManager* manager, char* query, void* response)
 	{
 		Query(manager, s => s.Device, query, response);
 	}
 
-	public static void UnregisterAcqManagerCallback(AcqManager* manager, char* setting, void* value)
+	public static void AcqManagerDeviceSet(AcqManager* manager, char* setting, void* value)
 	{
 		Set(manager, s => s.Device, setting, value);
 	}
 
-	public static void RegisterAcqManagerHandler(AcqManager* manager, char* query, void* response)
+	public static void AcqManagerInputDeviceQuery(AcqManager* manager, char* query, void* response)
 	{
 		Query(manager, s => s.Input, query, response);
 	}
 
-	public static void UnregisterAcqManagerHandler(AcqManager* manager, char* setting, void* value)
+	public static void AcqManagerInputDeviceSet(AcqManager* manager, char* setting, void* value)
 	{
 		Set(manager, s => s.Input, setting, value);
 	}
 
-	public static void RegisterAcqManagerEvent(AcqManager* manager, char* query, void* response)
+	public static void AcqManagerInputModeQuery(AcqManager* manager, char* query, void* response)
 	{
 		Query(manager, s => s.Mode, query, response);
 	}
 
-	public static void UnregisterAcqManagerEvent(AcqManager* manager, char* setting, void* value)
+	public static void AcqManagerInputModeSet(AcqManager* manager, char* setting, void* value)
 	{
 		Set(manager, s => s.Mode, setting, value);
 	}
