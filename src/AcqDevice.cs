@@ -28,13 +28,13 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
             // Each InputDevice built below enumerates its own modes, so construction walks the
             // whole subtree.
-            Ellalin.Metrology.Analysis.Core.DataChannel* pInt = Module1.GetAcqDeviceChannel(this.device);
+            Ellalin.Metrology.Analysis.Core.DataChannel* inputList = Module1.GetAcqDeviceInputs(this.device);
 
-            Int32 count = Module1.GetDcCount(pInt);
+            Int32 count = Module1.GetDataChannelCount(inputList);
 
             for (Int32 i = 0; i < count; i++)
             {
-                Ellalin.Metrology.FrameGrabbing.Core.InputDevice* ptr = *Module1.GetDcInputDevice(pInt, i);
+                Ellalin.Metrology.FrameGrabbing.Core.InputDevice* ptr = *Module1.GetDataChannelInputDevice(inputList, i);
                 this.devices.Add(new InputDevice(ptr));
             }
 		}

@@ -25,13 +25,13 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
 			this.deviceIndexer = new ReadOnlyListIndexer<AcqDevice>(this.devices);
 
-            Ellalin.Metrology.Analysis.Core.DataDescriptor* pInt = Module1.GetAcqSysInfoDevice(this.info);
+            Ellalin.Metrology.Analysis.Core.DataDescriptor* deviceList = Module1.GetAcqSysInfoDevices(this.info);
 
-            Int32 count = Module1.GetDdCount(pInt);
+            Int32 count = Module1.GetDataDescriptorCount(deviceList);
 
             for (Int32 i = 0; i < count; i++)
             {
-                Ellalin.Metrology.FrameGrabbing.Core.AcqDevice* ptr = *Module1.GetDdAcqDevice(pInt, i);
+                Ellalin.Metrology.FrameGrabbing.Core.AcqDevice* ptr = *Module1.GetDataDescriptorAcqDevice(deviceList, i);
                 this.devices.Add(new AcqDevice(ptr));
             }
 		}
@@ -46,7 +46,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 				// A null info pointer reports closed instead of calling into the driver.
 				if (pinfo != null)
 				{
-                    return Module1.IsAcqSysInfoValid(pinfo);
+                    return Module1.IsAcqSysInfoOpen(pinfo);
 				}
 				else
 				{
@@ -60,7 +60,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			get
 			{
 				// Unlike IsOpen, these selected-id getters do not check the pointer for null.
-				return (Int32)Module1.GetAcqSysInfoVersion(this.info);
+				return (Int32)Module1.GetAcqSysInfoSelectedDevice(this.info);
 			}
 		}
 
@@ -68,7 +68,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 		{
 			get
 			{
-                return (Int32)Module1.GetAcqSysInfoCount(this.info);
+                return (Int32)Module1.GetAcqSysInfoSelectedInput(this.info);
 			}
 		}
 
@@ -76,7 +76,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 		{
 			get
 			{
-                return (Int32)Module1.GetAcqSysInfoFlags(this.info);
+                return (Int32)Module1.GetAcqSysInfoSelectedMode(this.info);
 			}
 		}
 

@@ -26,15 +26,15 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			this.modeIndexer = new ReadOnlyListIndexer<InputMode>(this.modes);
 
             // Modes are snapshotted here; later native changes are not reflected in InputModes.
-            Ellalin.Metrology.Analysis.Core.DataBlock* pInt = Module1.GetInputDeviceBuffer(this.device);
+            Ellalin.Metrology.Analysis.Core.DataBlock* modeList = Module1.GetInputDeviceModes(this.device);
 
-            Int32 count = Module1.GetDbCount(pInt);
+            Int32 count = Module1.GetDataBlockCount(modeList);
 
             for (Int32 i = 0; i < count; i++)
             {
                 // The accessor returns a pointer to a slot; dereferencing gives the mode pointer
                 // stored at index i.
-                Ellalin.Metrology.FrameGrabbing.Core.InputMode* ptr = *Module1.GetDbInputMode(pInt, i);
+                Ellalin.Metrology.FrameGrabbing.Core.InputMode* ptr = *Module1.GetDataBlockInputMode(modeList, i);
                 this.modes.Add(new InputMode(ptr));
             }
 		}

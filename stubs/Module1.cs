@@ -420,42 +420,42 @@ public static unsafe partial class Module1
 		return State(controller).Info;
 	}
 
-	public static bool IsAcqSysInfoValid(AcqSysInfo* info)
+	public static bool IsAcqSysInfoOpen(AcqSysInfo* info)
 	{
 		return State(info->Manager).Loaded;
 	}
 
-	public static DataDescriptor* GetAcqSysInfoDevice(AcqSysInfo* info)
+	public static DataDescriptor* GetAcqSysInfoDevices(AcqSysInfo* info)
 	{
 		return &info->Devices;
 	}
 
-	public static uint GetAcqSysInfoVersion(AcqSysInfo* info)
+	public static uint GetAcqSysInfoSelectedDevice(AcqSysInfo* info)
 	{
 		return info->SelectedDevice;
 	}
 
-	public static uint GetAcqSysInfoCount(AcqSysInfo* info)
+	public static uint GetAcqSysInfoSelectedInput(AcqSysInfo* info)
 	{
 		return info->SelectedInput;
 	}
 
-	public static uint GetAcqSysInfoFlags(AcqSysInfo* info)
+	public static uint GetAcqSysInfoSelectedMode(AcqSysInfo* info)
 	{
 		return info->SelectedMode;
 	}
 
-	public static int GetDdCount(DataDescriptor* list)
+	public static int GetDataDescriptorCount(DataDescriptor* list)
 	{
 		return list->Count;
 	}
 
-	public static AcqDevice** GetDdAcqDevice(DataDescriptor* list, int index)
+	public static AcqDevice** GetDataDescriptorAcqDevice(DataDescriptor* list, int index)
 	{
 		return (AcqDevice**)&list->Items[index];
 	}
 
-	public static DataChannel* GetAcqDeviceChannel(AcqDevice* device)
+	public static DataChannel* GetAcqDeviceInputs(AcqDevice* device)
 	{
 		return &device->Inputs;
 	}
@@ -470,17 +470,17 @@ public static unsafe partial class Module1
 		return device->Name;
 	}
 
-	public static int GetDcCount(DataChannel* list)
+	public static int GetDataChannelCount(DataChannel* list)
 	{
 		return list->Count;
 	}
 
-	public static InputDevice** GetDcInputDevice(DataChannel* list, int index)
+	public static InputDevice** GetDataChannelInputDevice(DataChannel* list, int index)
 	{
 		return (InputDevice**)&list->Items[index];
 	}
 
-	public static DataBlock* GetInputDeviceBuffer(InputDevice* device)
+	public static DataBlock* GetInputDeviceModes(InputDevice* device)
 	{
 		return &device->Modes;
 	}
@@ -495,12 +495,12 @@ public static unsafe partial class Module1
 		return device->Name;
 	}
 
-	public static int GetDbCount(DataBlock* list)
+	public static int GetDataBlockCount(DataBlock* list)
 	{
 		return list->Count;
 	}
 
-	public static InputMode** GetDbInputMode(DataBlock* list, int index)
+	public static InputMode** GetDataBlockInputMode(DataBlock* list, int index)
 	{
 		return (InputMode**)&list->Items[index];
 	}
