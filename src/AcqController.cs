@@ -61,7 +61,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 				throw ex;
 			}
 
-            Module1.SetAcqControllerEnabled(this.controller, live);
+            Module1.SetAcqControllerLive(this.controller, live);
 
             ex = this.ValidateManagerStatus("SetLive");
 
@@ -78,7 +78,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 				throw ex;
 			}
 
-            Module1.SetAcqControllerMode(this.controller, trigger);
+            Module1.SetAcqControllerTrigger(this.controller, trigger);
 
             ex = this.ValidateManagerStatus("SetTrigger");
 
@@ -96,7 +96,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			}
 
             // The wait is cast to signed; values above Int32.MaxValue become negative.
-            Module1.SetAcqControllerRange(this.controller, frames, (Int32)wait);
+            Module1.GrabAcqControllerFrames(this.controller, frames, (Int32)wait);
 
             // Errors here are reported under the name "CopyFrame".
             ex = this.ValidateManagerStatus("CopyFrame");
@@ -113,7 +113,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			[MarshalAs(UnmanagedType.U1)]Boolean liveDisplay, Int32 timeout)
 		{
 
-            Module1.AcquireFrameIntoBuffer(this.controller, grabFrame, frameBufferIndex, (Ellalin.Metrology.Analysis.Core.FrameBuffer*)frameBuffer.InternalFrameBuffer, liveDisplay, timeout);
+            Module1.CopyAcqControllerFrame(this.controller, grabFrame, frameBufferIndex, (Ellalin.Metrology.Analysis.Core.FrameBuffer*)frameBuffer.InternalFrameBuffer, liveDisplay, timeout);
 
             Exception ex = this.ValidateManagerStatus("CopyFrame");
 
@@ -126,7 +126,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 		/// </summary>
 		public void SkipFrame(Int32 grabFrame, Int32 timeout)
 		{
-            Module1.SetAcqControllerRegion(this.controller, grabFrame, timeout);
+            Module1.SkipAcqControllerFrame(this.controller, grabFrame, timeout);
 
             Exception ex = this.ValidateManagerStatus("SkipFrame");
 
@@ -140,92 +140,92 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 		/// </summary>
 		public Double GetDataRate()
 		{
-            return Module1.GetAcqControllerExposure(this.controller);
+            return Module1.GetAcqControllerDataRate(this.controller);
 		}
 
 		public Double GetHorizontalPeriod()
 		{
-            return Module1.GetAcqControllerGain(this.controller);
+            return Module1.GetAcqControllerHorizontalPeriod(this.controller);
 		}
 
 		public Double GetVerticalPeriod()
 		{
-            return Module1.GetAcqControllerOffset(this.controller);
+            return Module1.GetAcqControllerVerticalPeriod(this.controller);
 		}
 
         public UInt16 GetMaxInputWidth()
 		{
-            return Module1.GetAcqControllerWidth(this.controller);
+            return Module1.GetAcqControllerMaxInputWidth(this.controller);
 		}
 
         public UInt16 GetMaxInputHeight()
 		{
-            return Module1.GetAcqControllerHeight(this.controller);
+            return Module1.GetAcqControllerMaxInputHeight(this.controller);
 		}
 
         public UInt16 GetInputWidth()
 		{
-            return Module1.GetAcqControllerBinning(this.controller);
+            return Module1.GetAcqControllerInputWidth(this.controller);
 		}
 
         public UInt16 GetInputHeight()
 		{
-            return Module1.GetAcqControllerStride(this.controller);
+            return Module1.GetAcqControllerInputHeight(this.controller);
 		}
 
         public Byte GetDataScale()
 		{
-            return Module1.GetAcqControllerBitDepth(this.controller);
+            return Module1.GetAcqControllerDataScale(this.controller);
 		}
 
         public Byte GetDataScaleX()
 		{
-            return Module1.GetAcqControllerChannel(this.controller);
+            return Module1.GetAcqControllerDataScaleX(this.controller);
 		}
 
         public Byte GetDataScaleY()
 		{
-            return Module1.GetAcqControllerTrigger(this.controller);
+            return Module1.GetAcqControllerDataScaleY(this.controller);
 		}
 
         public Byte GetDataSize()
 		{
-            return Module1.GetAcqControllerState(this.controller);
+            return Module1.GetAcqControllerDataSize(this.controller);
 		}
 
         public Byte GetDataResolution()
 		{
-            return Module1.GetAcqControllerFlags(this.controller);
+            return Module1.GetAcqControllerDataResolution(this.controller);
 		}
 
 		public Int32 GetPitchMultiplier()
 		{
-            return Module1.GetAcqControllerSkip(this.controller);
+            return Module1.GetAcqControllerPitchMultiplier(this.controller);
 		}
 
 		public Double GetPixelSize()
 		{
-            return Module1.GetAcqControllerTemperature(this.controller);
+            return Module1.GetAcqControllerPixelSize(this.controller);
 		}
 
 		public void SetDataScale(Byte scale)
 		{
-            Module1.SetAcqControllerFilter(this.controller, scale);
+            Module1.SetAcqControllerDataScale(this.controller, scale);
 		}
 
 		public void SetDataScaleX(Byte scale)
 		{
-            Module1.SetAcqControllerShutter(this.controller, scale);
+            Module1.SetAcqControllerDataScaleX(this.controller, scale);
 		}
 
 		public void SetDataScaleY(Byte scale)
 		{
-            Module1.SetAcqControllerLight(this.controller, scale);
+            Module1.SetAcqControllerDataScaleY(this.controller, scale);
 		}
 
 		public Double GetShutterSpeed()
 		{
-            return Module1.GetAcqControllerFocus(this.controller);
+            return Module1.GetAcqControllerShutterSpeed(this.controller);
 		}
 
 		/// <summary>
@@ -233,7 +233,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 		/// </summary>
 		public void SetShutterSpeed(Double speed)
 		{
-            Module1.SetAcqControllerFocus(this.controller, speed);
+            Module1.SetAcqControllerShutterSpeed(this.controller, speed);
 
             Exception ex = this.ValidateManagerStatus("SetShutterSpeed");
 

@@ -48,12 +48,12 @@ public static unsafe partial class Module1
 
 	#region Capture
 
-	public static void SetAcqControllerEnabled(AcqController* controller, bool live)
+	public static void SetAcqControllerLive(AcqController* controller, bool live)
 	{
 		Call(&controller->Manager);
 	}
 
-	public static void SetAcqControllerMode(AcqController* controller, int trigger)
+	public static void SetAcqControllerTrigger(AcqController* controller, int trigger)
 	{
 		Call(&controller->Manager);
 	}
@@ -61,7 +61,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// Grabs frames; they replace the frames grabbed before.
 	/// </summary>
-	public static void SetAcqControllerRange(AcqController* controller, int frames, int wait)
+	public static void GrabAcqControllerFrames(AcqController* controller, int frames, int wait)
 	{
 		if (Call(&controller->Manager))
 		{
@@ -92,7 +92,7 @@ public static unsafe partial class Module1
 	/// Copies grabbed frame grabFrame into an element of the buffer, and shows it on the enabled
 	/// live displays when asked.
 	/// </summary>
-	public static void AcquireFrameIntoBuffer(AcqController* controller, int grabFrame, int frameBufferIndex,
+	public static void CopyAcqControllerFrame(AcqController* controller, int grabFrame, int frameBufferIndex,
 		FrameBuffer* frameBuffer, bool liveDisplay, int timeout)
 	{
 		int[] frame = Call(&controller->Manager) ? Grabbed(controller, grabFrame) : null;
@@ -111,7 +111,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// Drops grabbed frame grabFrame unread.
 	/// </summary>
-	public static void SetAcqControllerRegion(AcqController* controller, int grabFrame, int timeout)
+	public static void SkipAcqControllerFrame(AcqController* controller, int grabFrame, int timeout)
 	{
 		if (Call(&controller->Manager) && Grabbed(controller, grabFrame) != null)
 		{
@@ -128,97 +128,97 @@ public static unsafe partial class Module1
 		return state.Figures.GetValueOrDefault(name);
 	}
 
-	public static double GetAcqControllerExposure(AcqController* controller)
+	public static double GetAcqControllerDataRate(AcqController* controller)
 	{
 		return Figure(State(controller), "DataRate");
 	}
 
-	public static double GetAcqControllerGain(AcqController* controller)
+	public static double GetAcqControllerHorizontalPeriod(AcqController* controller)
 	{
 		return Figure(State(controller), "HorizontalPeriod");
 	}
 
-	public static double GetAcqControllerOffset(AcqController* controller)
+	public static double GetAcqControllerVerticalPeriod(AcqController* controller)
 	{
 		return Figure(State(controller), "VerticalPeriod");
 	}
 
-	public static ushort GetAcqControllerWidth(AcqController* controller)
+	public static ushort GetAcqControllerMaxInputWidth(AcqController* controller)
 	{
 		return (ushort)Figure(State(controller), "MaxInputWidth");
 	}
 
-	public static ushort GetAcqControllerHeight(AcqController* controller)
+	public static ushort GetAcqControllerMaxInputHeight(AcqController* controller)
 	{
 		return (ushort)Figure(State(controller), "MaxInputHeight");
 	}
 
-	public static ushort GetAcqControllerBinning(AcqController* controller)
+	public static ushort GetAcqControllerInputWidth(AcqController* controller)
 	{
 		return (ushort)State(controller).Mode.Width;
 	}
 
-	public static ushort GetAcqControllerStride(AcqController* controller)
+	public static ushort GetAcqControllerInputHeight(AcqController* controller)
 	{
 		return (ushort)State(controller).Mode.Height;
 	}
 
-	public static byte GetAcqControllerBitDepth(AcqController* controller)
+	public static byte GetAcqControllerDataScale(AcqController* controller)
 	{
 		return (byte)Figure(State(controller), "DataScale");
 	}
 
-	public static byte GetAcqControllerChannel(AcqController* controller)
+	public static byte GetAcqControllerDataScaleX(AcqController* controller)
 	{
 		return (byte)Figure(State(controller), "DataScaleX");
 	}
 
-	public static byte GetAcqControllerTrigger(AcqController* controller)
+	public static byte GetAcqControllerDataScaleY(AcqController* controller)
 	{
 		return (byte)Figure(State(controller), "DataScaleY");
 	}
 
-	public static byte GetAcqControllerState(AcqController* controller)
+	public static byte GetAcqControllerDataSize(AcqController* controller)
 	{
 		return (byte)Figure(State(controller), "DataSize");
 	}
 
-	public static byte GetAcqControllerFlags(AcqController* controller)
+	public static byte GetAcqControllerDataResolution(AcqController* controller)
 	{
 		return (byte)Figure(State(controller), "DataResolution");
 	}
 
-	public static int GetAcqControllerSkip(AcqController* controller)
+	public static int GetAcqControllerPitchMultiplier(AcqController* controller)
 	{
 		return (int)Figure(State(controller), "PitchMultiplier");
 	}
 
-	public static double GetAcqControllerTemperature(AcqController* controller)
+	public static double GetAcqControllerPixelSize(AcqController* controller)
 	{
 		return Figure(State(controller), "PixelSize");
 	}
 
-	public static double GetAcqControllerFocus(AcqController* controller)
+	public static double GetAcqControllerShutterSpeed(AcqController* controller)
 	{
 		return Figure(State(controller), "ShutterSpeed");
 	}
 
-	public static void SetAcqControllerFilter(AcqController* controller, byte scale)
+	public static void SetAcqControllerDataScale(AcqController* controller, byte scale)
 	{
 		State(controller).Figures["DataScale"] = scale;
 	}
 
-	public static void SetAcqControllerShutter(AcqController* controller, byte scale)
+	public static void SetAcqControllerDataScaleX(AcqController* controller, byte scale)
 	{
 		State(controller).Figures["DataScaleX"] = scale;
 	}
 
-	public static void SetAcqControllerLight(AcqController* controller, byte scale)
+	public static void SetAcqControllerDataScaleY(AcqController* controller, byte scale)
 	{
 		State(controller).Figures["DataScaleY"] = scale;
 	}
 
-	public static void SetAcqControllerFocus(AcqController* controller, double speed)
+	public static void SetAcqControllerShutterSpeed(AcqController* controller, double speed)
 	{
 		if (Call(&controller->Manager))
 		{
