@@ -40,7 +40,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
             {
                 if (memory != null)
                 {
-                    newReader = Module1.CloneReader(memory);
+                    newReader = Module1.ConstructReader(memory);
                 }
                 // Set only after the native call returns, so the finally block frees the raw block
                 // only when that call threw.
@@ -106,11 +106,11 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// <param name="method">The method (function, procedure) that returned the status.</param>
         protected virtual unsafe void CheckStatus(string method)
         {
-                // The native status is read after each call; when the ready test returns true, a
+                // The native status is read after each call; when it reports an error, a
                 // managed exception is built from the type name, method name and status.
                 AcqStatus* status = Module1.GetReaderStatus(this.reader);
 
-                if (Module1.IsAcqStatusReady(status))
+                if (Module1.IsAcqStatusError(status))
                 {
                     throw AcqSysInteropException.MakeException(this.GetType().Name, method, status);
                 }
@@ -146,7 +146,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
             CheckDisposed();
 
             // The index is passed straight to the native reader; -1 selects the current buffer.
-            Module1.SetReaderTimeout(this.reader, bufferIndex);
+            Module1.CopyReaderLatestFrame(this.reader, bufferIndex);
 
             // The reflected name of the current accessor or method becomes the method name in any
             // thrown exception.
@@ -203,7 +203,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
                 // set if the native call reports an error.
                 this.buffer = value;
 
-                Module1.ReadFrameIntoBuffer(this.reader, (Ellalin.Metrology.Analysis.Core.FrameBuffer*)value.InternalFrameBuffer);
+                Module1.SetReaderFrameBuffer(this.reader, (Ellalin.Metrology.Analysis.Core.FrameBuffer*)value.InternalFrameBuffer);
 
                 CheckStatus(System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
@@ -266,15 +266,14 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
             get 
             {
                 CheckDisposed();
-                // The value is in milliseconds and is read and written through the native reader's
-                // frame-count accessors.
-                return Module1.GetReaderFrameCount(this.reader);
+                // The value is in milliseconds.
+                return Module1.GetReaderCopyFrameTimeout(this.reader);
             }
 
             set 
             {
                 CheckDisposed();
-                Module1.SetReaderFrameCount(this.reader, value);
+                Module1.SetReaderCopyFrameTimeout(this.reader, value);
                 CheckStatus(System.Reflection.MethodBase.GetCurrentMethod().Name);
             }
         }
@@ -287,7 +286,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// A bailout frame that is created internally and included in the ring buffer. 
         /// The reader can detect this frame in the ring buffer and exit the reading loop.
         /// </summary>
-        public unsafe int BailoutFrame  { get { CheckDisposed();  return Module1.GetReaderIndex(this.reader); } }
+        public unsafe int BailoutFrame  { get { CheckDisposed();  return Module1.GetReaderBailoutFrame(this.reader); } }
 
 
 
@@ -301,7 +300,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
             CheckDisposed();
             // Must be called after each ring element is handled so the native reader can move to
             // the next one.
-            Module1.ResetReader(this.reader);
+            Module1.ReaderRingBufferElementProcessed(this.reader);
         }
 
 
@@ -314,7 +313,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
             get
             {
                 CheckDisposed();
-                return Module1.IsReaderActive(this.reader);
+                return Module1.IsReaderRingBufferModeEnabled(this.reader);
             }
 
             set
@@ -322,7 +321,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
                 CheckDisposed();
                 // No status check follows this setter, so a native failure here raises no
                 // exception.
-                Module1.SetReaderActive(this.reader, value);
+                Module1.SetReaderRingBufferModeEnabled(this.reader, value);
             }
         }
 

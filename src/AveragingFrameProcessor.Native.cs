@@ -34,7 +34,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         {
             AcqStatus* status = Module1.GetAveragingProcessorStatus(this.processor);
 
-            if (Module1.IsAcqStatusReady(status))
+            if (Module1.IsAcqStatusError(status))
             {
                 throw AcqSysInteropException.MakeException(this.GetType().Name, method, status);
             }

@@ -81,7 +81,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
                 this.frameBuffer = value;
                 // The native processor reads frames from this buffer; the wrapper keeps a
                 // reference so the managed buffer stays alive while in use.
-                Module1.ProcessAveragingFrame(this.processor, (Ellalin.Metrology.Analysis.Core.FrameBuffer*)value.InternalFrameBuffer);
+                Module1.SetAveragingFrameBuffer(this.processor, (Ellalin.Metrology.Analysis.Core.FrameBuffer*)value.InternalFrameBuffer);
 
                 CheckStatus(System.Reflection.MethodBase.GetCurrentMethod().Name);               
             }
@@ -118,7 +118,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
             this.CheckDisposed();
             // Must run after all frames are summed; before that, AverageMatrix holds sums, not
             // means.
-            Module1.ResetAveragingProcessor(this.processor);
+            Module1.PostProcessAveraging(this.processor);
 
             CheckStatus(System.Reflection.MethodBase.GetCurrentMethod().Name);  
 

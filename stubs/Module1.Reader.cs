@@ -112,7 +112,7 @@ public static unsafe partial class Module1
 
 	#region Reader
 
-	public static AcquisitionReader* CloneReader(AcquisitionReader* memory)
+	public static AcquisitionReader* ConstructReader(AcquisitionReader* memory)
 	{
 		objects[(IntPtr)memory] = new ReaderState();
 		return memory;
@@ -123,7 +123,7 @@ public static unsafe partial class Module1
 		return &reader->Status;
 	}
 
-	public static bool IsAcqStatusReady(AcqStatus* status)
+	public static bool IsAcqStatusError(AcqStatus* status)
 	{
 		return status->Code != 0;
 	}
@@ -138,7 +138,7 @@ public static unsafe partial class Module1
 		Reader(reader).Controller = controller;
 	}
 
-	public static void ReadFrameIntoBuffer(AcquisitionReader* reader, FrameBuffer* buffer)
+	public static void SetReaderFrameBuffer(AcquisitionReader* reader, FrameBuffer* buffer)
 	{
 		Reader(reader).Buffer = buffer;
 	}
@@ -148,22 +148,22 @@ public static unsafe partial class Module1
 		Reader(reader).Processor = processor;
 	}
 
-	public static int GetReaderFrameCount(AcquisitionReader* reader)
+	public static int GetReaderCopyFrameTimeout(AcquisitionReader* reader)
 	{
 		return Reader(reader).Timeout;
 	}
 
-	public static void SetReaderFrameCount(AcquisitionReader* reader, int timeout)
+	public static void SetReaderCopyFrameTimeout(AcquisitionReader* reader, int timeout)
 	{
 		Reader(reader).Timeout = timeout;
 	}
 
-	public static int GetReaderIndex(AcquisitionReader* reader)
+	public static int GetReaderBailoutFrame(AcquisitionReader* reader)
 	{
 		return Reader(reader).Bailout;
 	}
 
-	public static bool IsReaderActive(AcquisitionReader* reader)
+	public static bool IsReaderRingBufferModeEnabled(AcquisitionReader* reader)
 	{
 		return Reader(reader).Ring;
 	}
@@ -172,7 +172,7 @@ public static unsafe partial class Module1
 	/// Switching ring mode on starts a new ring; switching it off after use puts a bailout frame
 	/// (all 0) into the next element.
 	/// </summary>
-	public static void SetReaderActive(AcquisitionReader* reader, bool active)
+	public static void SetReaderRingBufferModeEnabled(AcquisitionReader* reader, bool active)
 	{
 		ReaderState state = Reader(reader);
 
@@ -197,7 +197,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// Frees the oldest ring element waiting to be processed.
 	/// </summary>
-	public static void ResetReader(AcquisitionReader* reader)
+	public static void ReaderRingBufferElementProcessed(AcquisitionReader* reader)
 	{
 		ReaderState state = Reader(reader);
 
@@ -211,7 +211,7 @@ public static unsafe partial class Module1
 	/// CopyLatestFrame: takes a new frame from the controller into an element of the buffer (-1:
 	/// the current one, or in ring mode the next one) and hands it to the frame processor.
 	/// </summary>
-	public static void SetReaderTimeout(AcquisitionReader* reader, int bufferIndex)
+	public static void CopyReaderLatestFrame(AcquisitionReader* reader, int bufferIndex)
 	{
 		ReaderState state = Reader(reader);
 		reader->Status.Code = CopyLatest(state, bufferIndex);
@@ -282,7 +282,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// FrameBuffer setter: keeps the buffer the processor reads its frames from; sums nothing.
 	/// </summary>
-	public static void ProcessAveragingFrame(AveragingFrameProcessor* processor, FrameBuffer* buffer)
+	public static void SetAveragingFrameBuffer(AveragingFrameProcessor* processor, FrameBuffer* buffer)
 	{
 		Averaging(processor).Buffer = buffer;
 	}
@@ -300,7 +300,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// PostProcess: turns the sums into the means of the frames summed since the last call.
 	/// </summary>
-	public static void ResetAveragingProcessor(AveragingFrameProcessor* processor)
+	public static void PostProcessAveraging(AveragingFrameProcessor* processor)
 	{
 		AveragingState state = Averaging(processor);
 
