@@ -35,7 +35,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
             {
                 if (memory != null)
                 {
-                    newWindow = Module1.AttachLiveDisplayController(memory, acqController.GetInternalController());
+                    newWindow = Module1.ConstructLiveDisplayWindow(memory, acqController.GetInternalController());
                 }
                 // Set only after the native call returns, so the raw block is freed only when
                 // attaching the controller threw.
@@ -97,7 +97,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
        /// </summary> 
         public unsafe string GetDisplayName()
         {
-            char* name = Module1.GetLiveDisplayTitle(this.dispwin);
+            char* name = Module1.GetLiveDisplayName(this.dispwin);
             // The returned characters are copied into a managed string up to the terminating null
             // character.
             return new string(name);
@@ -108,7 +108,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// </summary>
         public unsafe void InitializeDisplayBuffer()
         {
-            Module1.ShowLiveDisplayWindow(this.dispwin);
+            Module1.InitializeLiveDisplayBuffer(this.dispwin);
         }
 
         /// <summary>
@@ -116,7 +116,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// </summary>
         public unsafe void ReleaseDisplayBuffer()
         {
-            Module1.HideLiveDisplayWindow(this.dispwin);
+            Module1.ReleaseLiveDisplayBuffer(this.dispwin);
         }
 
         /// <summary>
@@ -124,7 +124,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// </summary>
         public unsafe void EnableDisplay()
         {
-            Module1.RefreshLiveDisplayWindow(this.dispwin);
+            Module1.EnableLiveDisplay(this.dispwin);
         }
 
         /// <summary>
@@ -132,7 +132,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// </summary>
         public unsafe void DisableDisplay()
         {
-            Module1.ClearLiveDisplayWindow(this.dispwin);
+            Module1.DisableLiveDisplay(this.dispwin);
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// <param name="y"> The y coordinate of the desired pixel for the point.</param>
         public unsafe void DrawPoint(int x, int y)
         {
-            Module1.MoveLiveDisplayWindow(this.dispwin, x, y);
+            Module1.DrawLiveDisplayPoint(this.dispwin, x, y);
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// <param name="y2">The y coordinate of the second point.</param>
         public unsafe void DrawLine(int x1, int y1, int x2, int y2)
         {
-            Module1.ResizeLiveDisplayWindow(this.dispwin, x1, y1, x2, y2);
+            Module1.DrawLiveDisplayLine(this.dispwin, x1, y1, x2, y2);
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// <param name="window">Spatial Parameters (and Dropped Pixel List) defining the circle to be drawn.</param>
         public unsafe void DrawCircle(Window2D window)
         {
-            Module1.SetLiveDisplayRegion(this.dispwin, (Ellalin.Metrology.Analysis.Core.Window2D*)window.GetInternalWindow2D());
+            Module1.DrawLiveDisplayCircle(this.dispwin, (Ellalin.Metrology.Analysis.Core.Window2D*)window.GetInternalWindow2D());
         }
 
         /// <summary>
@@ -190,7 +190,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// <param name="window">Spatial Parameters (and Dropped Pixel List) defining the rectangle to be drawn.</param>
         public unsafe void DrawRectangle(Window2D window)
         {
-            Module1.SetLiveDisplayViewport(this.dispwin, (Ellalin.Metrology.Analysis.Core.Window2D*)window.GetInternalWindow2D());
+            Module1.DrawLiveDisplayRectangle(this.dispwin, (Ellalin.Metrology.Analysis.Core.Window2D*)window.GetInternalWindow2D());
         }
 
         /// <summary>
@@ -225,7 +225,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// <param name="y2">The y coordinate of the starting point of the arrow.</param>
         public unsafe void DrawArrow(int x1, int y1, int x2, int y2)
         {
-            Module1.SetLiveDisplayCrop(this.dispwin, x1, y1, x2, y2);
+            Module1.DrawLiveDisplayArrow(this.dispwin, x1, y1, x2, y2);
         }
 
         /// <summary>

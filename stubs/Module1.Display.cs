@@ -71,7 +71,7 @@ public static unsafe partial class Module1
 		}
 	}
 
-	public static LiveDisplayWindow* AttachLiveDisplayController(LiveDisplayWindow* memory, AcqController* controller)
+	public static LiveDisplayWindow* ConstructLiveDisplayWindow(LiveDisplayWindow* memory, AcqController* controller)
 	{
 		objects[(IntPtr)memory] = new DisplayState { Controller = controller };
 		State(controller).Displays.Add((IntPtr)memory);
@@ -99,11 +99,11 @@ public static unsafe partial class Module1
 			}
 		}
 
-		HideLiveDisplayWindow(window);
+		ReleaseLiveDisplayBuffer(window);
 		State(display.Controller).Displays.Remove((IntPtr)window);
 	}
 
-	public static char* GetLiveDisplayTitle(LiveDisplayWindow* window)
+	public static char* GetLiveDisplayName(LiveDisplayWindow* window)
 	{
 		DisplayState display = Display(window);
 
@@ -119,13 +119,13 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// InitializeDisplayBuffer: a clear surface of the controller's input size.
 	/// </summary>
-	public static void ShowLiveDisplayWindow(LiveDisplayWindow* window)
+	public static void InitializeLiveDisplayBuffer(LiveDisplayWindow* window)
 	{
 		DisplayState display = Display(window);
 
 		if (display != null)
 		{
-			HideLiveDisplayWindow(window);
+			ReleaseLiveDisplayBuffer(window);
 			ManagerState state = State(display.Controller);
 			window->Window.Width = state.Mode.Width;
 			window->Window.Height = state.Mode.Height;
@@ -134,7 +134,7 @@ public static unsafe partial class Module1
 		}
 	}
 
-	public static void HideLiveDisplayWindow(LiveDisplayWindow* window)
+	public static void ReleaseLiveDisplayBuffer(LiveDisplayWindow* window)
 	{
 		DisplayState display = Display(window);
 
@@ -146,7 +146,7 @@ public static unsafe partial class Module1
 		}
 	}
 
-	public static void RefreshLiveDisplayWindow(LiveDisplayWindow* window)
+	public static void EnableLiveDisplay(LiveDisplayWindow* window)
 	{
 		if (window != null)
 		{
@@ -154,7 +154,7 @@ public static unsafe partial class Module1
 		}
 	}
 
-	public static void ClearLiveDisplayWindow(LiveDisplayWindow* window)
+	public static void DisableLiveDisplay(LiveDisplayWindow* window)
 	{
 		if (window != null)
 		{
@@ -207,7 +207,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// DrawPoint: one white pixel.
 	/// </summary>
-	public static void MoveLiveDisplayWindow(LiveDisplayWindow* window, int x, int y)
+	public static void DrawLiveDisplayPoint(LiveDisplayWindow* window, int x, int y)
 	{
 		Draw(window, g => g.FillRectangle(Brushes.White, x, y, 1, 1));
 	}
@@ -215,7 +215,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// DrawLine.
 	/// </summary>
-	public static void ResizeLiveDisplayWindow(LiveDisplayWindow* window, int x1, int y1, int x2, int y2)
+	public static void DrawLiveDisplayLine(LiveDisplayWindow* window, int x1, int y1, int x2, int y2)
 	{
 		Draw(window, g => g.DrawLine(Pens.Lime, x1, y1, x2, y2));
 	}
@@ -223,7 +223,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// DrawCircle: the ellipse within the window.
 	/// </summary>
-	public static void SetLiveDisplayRegion(LiveDisplayWindow* window, Window2D* area)
+	public static void DrawLiveDisplayCircle(LiveDisplayWindow* window, Window2D* area)
 	{
 		Rectangle rect = Rect(area);
 		Draw(window, g => g.DrawEllipse(Pens.Lime, rect.X, rect.Y, rect.Width - 1, rect.Height - 1));
@@ -232,7 +232,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// DrawRectangle: the window's outline.
 	/// </summary>
-	public static void SetLiveDisplayViewport(LiveDisplayWindow* window, Window2D* area)
+	public static void DrawLiveDisplayRectangle(LiveDisplayWindow* window, Window2D* area)
 	{
 		Rectangle rect = Rect(area);
 		Draw(window, g => g.DrawRectangle(Pens.Lime, rect.X, rect.Y, rect.Width - 1, rect.Height - 1));
@@ -258,7 +258,7 @@ public static unsafe partial class Module1
 	/// <summary>
 	/// DrawArrow: a line with a head of two 6-pixel strokes at the second point.
 	/// </summary>
-	public static void SetLiveDisplayCrop(LiveDisplayWindow* window, int x1, int y1, int x2, int y2)
+	public static void DrawLiveDisplayArrow(LiveDisplayWindow* window, int x1, int y1, int x2, int y2)
 	{
 		double angle = Math.Atan2(y1 - y2, x1 - x2);
 		Draw(window, g =>
