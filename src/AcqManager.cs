@@ -221,8 +221,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			}
 			finally
 			{
-				IntPtr p = (IntPtr)pathPtr;
-				Marshal.FreeHGlobal(p);
+				Marshal.FreeHGlobal(ptr);
 			}
 
             // Status is read only after the buffer is freed, so a driver error never leaks the
@@ -252,8 +251,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			}
 			finally
 			{
-				IntPtr p = (IntPtr)cFilePtr;
-				Marshal.FreeHGlobal(p);
+				Marshal.FreeHGlobal(ptr);
 			}
 
             ex = this.ValidateManagerStatus("InitMgr");
@@ -297,8 +295,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 
                 Module1.SetAcqManagerDllFileName(acqManager, sPtr);
 
-				IntPtr p = (IntPtr)sPtr;
-				Marshal.FreeHGlobal(p);
+				Marshal.FreeHGlobal(ptr);
 			}
 		}
 
@@ -387,8 +384,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			}
 			finally
 			{
-				IntPtr p = (IntPtr)devPtr;
-				Marshal.FreeHGlobal(p);
+				Marshal.FreeHGlobal(ptr);
 			}
 
 			// Returned only if the driver reported no error; otherwise the exception replaces it.
@@ -419,8 +415,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			}
 			finally
 			{
-				IntPtr p = (IntPtr)qPtr;
-				Marshal.FreeHGlobal(p);
+				Marshal.FreeHGlobal(ptr);
 			}
 		}
 
@@ -448,8 +443,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			}
 			finally
 			{
-				IntPtr p = (IntPtr)cPtr;
-				Marshal.FreeHGlobal(p);
+				Marshal.FreeHGlobal(ptr);
 			}
 		}
 
@@ -497,8 +491,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			}
 			finally
 			{
-				IntPtr p = (IntPtr)inputPtr;
-				Marshal.FreeHGlobal(p);
+				Marshal.FreeHGlobal(ptr);
 			}
 
 			return result;
@@ -528,8 +521,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			}
 			finally
 			{
-				IntPtr p = (IntPtr)qPtr;
-				Marshal.FreeHGlobal(p);
+				Marshal.FreeHGlobal(ptr);
 			}
 		}
 
@@ -557,8 +549,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			}
 			finally
 			{
-				IntPtr p = (IntPtr)sPtr;
-				Marshal.FreeHGlobal(p);
+				Marshal.FreeHGlobal(ptr);
 			}
 		}
 
@@ -588,8 +579,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			}
 			finally
 			{
-				IntPtr p = (IntPtr)modePtr;
-				Marshal.FreeHGlobal(p);
+				Marshal.FreeHGlobal(ptr);
 			}
 
 			return result;
@@ -619,8 +609,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
             }
             finally
             {
-                IntPtr p = (IntPtr)qPtr;
-                Marshal.FreeHGlobal(p);
+                Marshal.FreeHGlobal(ptr);
             }
         }
 
@@ -648,8 +637,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			}
 			finally
 			{
-				IntPtr p = (IntPtr)sPtr;
-				Marshal.FreeHGlobal(p);
+				Marshal.FreeHGlobal(ptr);
 			}
 		}
 
@@ -685,7 +673,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 		{
 			if (this.isDisposed == false)
 			{
-				Module1.delete((void*)this.acqManager);
+				Module1.delete(this.acqManager);
 				this.acqManager = null;
 				this.isDisposed = true;
 			}
