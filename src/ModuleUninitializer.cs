@@ -30,7 +30,6 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
             // running it during shutdown does not need fresh JIT work.
             RuntimeHelpers.PrepareConstrainedRegions();
             try {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 // The lockTaken pattern guarantees Exit runs only if Enter actually took the lock.
                 Monitor.Enter(@lock, ref lockTaken);
                 RuntimeHelpers.PrepareDelegate(handler);
@@ -57,7 +56,6 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
             bool lockTaken = false;
             RuntimeHelpers.PrepareConstrainedRegions();
             try {
-                RuntimeHelpers.PrepareConstrainedRegions();
                 Monitor.Enter(@lock, ref lockTaken);
                 // Handlers run in stack order, so the last one added runs first.
                 foreach (EventHandler handler in this) {
@@ -70,7 +68,6 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
                     Monitor.Exit(@lock);
                 }
             }
-            return;
         }
 
 
