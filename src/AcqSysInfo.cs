@@ -41,12 +41,10 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				Ellalin.Metrology.FrameGrabbing.Core.AcqSysInfo* pinfo = this.info;
-
 				// A null info pointer reports closed instead of calling into the driver.
-				if (pinfo != null)
+				if (this.info != null)
 				{
-                    return Module1.IsAcqSysInfoOpen(pinfo);
+                    return Module1.IsAcqSysInfoOpen(this.info);
 				}
 				else
 				{

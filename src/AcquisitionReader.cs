@@ -51,7 +51,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
                 // Release the raw memory if the native constructor failed.
                 if (!constructed)
                 {
-                    Module1.delete((void*)memory);
+                    Module1.delete(memory);
                 }
             }
 
@@ -73,7 +73,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
             // of a double delete.
             if (!isDisposed)
             {
-                Module1.delete((void*)this.reader);
+                Module1.delete(this.reader);
                 this.reader = null;
                 isDisposed = true;
             }
@@ -349,7 +349,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
                 {
                     // Same release as DisposeNative; the flag ensures the native reader is deleted
                     // only once.
-                    Module1.delete((void*)this.reader);
+                    Module1.delete(this.reader);
                     this.reader = null;
                     isDisposed = true;
                 }

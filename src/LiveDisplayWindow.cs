@@ -46,7 +46,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
                 // Release the raw memory if the native constructor failed.
                 if (!constructed)
                 {
-                    Module1.delete((void*)memory);
+                    Module1.delete(memory);
                 }
             }
 
@@ -65,15 +65,13 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
         /// </summary>
         private unsafe void DisposeNative()
        {
-           Core.LiveDisplayWindow* val = this.dispwin;
            // The pointer is nulled after deletion, so repeated calls from Dispose and the
            // finalizer free it only once.
-           if (val != null)
+           if (this.dispwin != null)
            {
-               Core.LiveDisplayWindow* val2 = val;
                // The native window is closed before its memory is deleted.
-               Module1.CloseLiveDisplayWindow(val2);
-               Module1.delete((void*)val2);
+               Module1.CloseLiveDisplayWindow(this.dispwin);
+               Module1.delete(this.dispwin);
                this.dispwin = null;
            }
        }
@@ -265,7 +263,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
                                                 Module1.GetWindowY(regionspecWindow),
                                                 Module1.GetWindowX(regionspecWindow));
 
-                ((IntWindow2D)mask).SetAll(((IntWindow2D)mask).NoData);
+                mask.SetAll(mask.NoData);
 
                 // get the boundary for the shape
 
@@ -337,14 +335,12 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop
                 // Explicit disposal called.
 
                
-                Core.LiveDisplayWindow* val2 = this.dispwin;
                 // Same close-then-delete order as DisposeNative, guarded so an already released
                 // window is skipped.
-                if (val2 != null)
+                if (this.dispwin != null)
                 {
-                    Core.LiveDisplayWindow* val = val2;
-                    Module1.CloseLiveDisplayWindow(val);
-                    Module1.delete((void*)val);
+                    Module1.CloseLiveDisplayWindow(this.dispwin);
+                    Module1.delete(this.dispwin);
                     this.dispwin = null;
                 }
                 

@@ -32,7 +32,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop.Discriminator
         {
             if (!this.isDisposed)
             {
-                Module1.delete((void*)this.discriminator);
+                Module1.delete(this.discriminator);
                 this.discriminator = null;
 
                 if (this.discBuffer != null)

@@ -21,7 +21,7 @@ namespace Ellalin.Metrology.FrameGrabbing.Interop.Discriminator
         {
             if (!this.isDisposed)
             {
-                Module1.delete((void*)this.processor);
+                Module1.delete(this.processor);
                 this.processor = null;
                 this.isDisposed = true;
             }
